@@ -154,6 +154,15 @@ public abstract class ProjBasePage : System.Web.UI.Page
                     this.Ap_ProgramUrl = ProjSettings.ResoveURL(dt.Rows[0]["PGM_URL"].ToString().Trim());
                     this.Title = this.Ap_ProgramName;
                 }
+                // Each visit of a signed-in user is logged; UserInfo.WriteLog and DoStatistics fold these rows.
+                if (UserInfo.IsLogin)
+                {
+                    BaseClass.Data.DBParams ndbp3 = new BaseClass.Data.DBParams();
+                    ndbp3.Add(new BaseClass.Data.DBParam("@LOG_SYSTYPE", ProjSettings.SystemKind));
+                    ndbp3.Add(new BaseClass.Data.DBParam("@LOG_USERID", UserInfo.GetCurrent().login_UserId));
+                    ndbp3.Add(new BaseClass.Data.DBParam("@LOG_VISITPAGENO", this.Ap_ProgramId));
+                    this.Ap_SqlDB.ExecuteSQL(" insert into SYS_LOG (LOG_SYSTYPE, LOG_USERID, LOG_START, LOG_END, LOG_VISITPAGENO) values (?, ?, getdate(), null, ?)", ndbp3.ToArray());
+                }
             }
             else
             {
@@ -230,6 +239,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
             }
         }
         this.SetDocReadyScript(ref sb);
+        this.RegisterClientHtmlEncodeAndDecode();
         this.SetLocalizedJSON(@"Language", ref sb);
         this.SetLocalizedJSON(@"Common", ref sb);
         this.SetLocalizedJSON(@"Menu", ref sb);
@@ -443,7 +453,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         // If the denied page was opened directly as the top document, the browser is sent to the
         // login page. If it was loaded into another page, for example by ajax, the error region is
         // shown in its place.
-        s += @"if(document.location.pathname==='" + HttpContext.Current.Request.Url.LocalPath + "'){window.open('" + ProjSettings.ResoveURL(ProjSettings.LoginUrl) + "','_top');}";
+        s += @"if(document.location.pathname==='" + HttpContext.Current.Request.Url.LocalPath + "'){window.open('" + this.LoginUrl + "','_top');}";
         s += @"else{$('.divErrorRegion').setPage().show();}";
         s += @"$('#scriptErrorRegion').remove();";
         s += "<" + ("/") + "script>";
@@ -1102,8 +1112,8 @@ public abstract class ProjBasePage : System.Web.UI.Page
         HSSFCellStyle style_h = (HSSFCellStyle)workbook.CreateCellStyle();
         style_h.SetFont(fontInfo);
         style_h.WrapText = true;//自動換行
-        style_h.Alignment = HorizontalAlignment.CENTER_SELECTION;
-        style_h.FillForegroundColor = HSSFColor.LIGHT_ORANGE.index;
+        style_h.Alignment = HorizontalAlignment.CenterSelection;
+        style_h.FillForegroundColor = HSSFColor.LightOrange.Index;
 
         /*數值格式*/
         HSSFCellStyle style_i = (HSSFCellStyle)workbook.CreateCellStyle();
@@ -1142,7 +1152,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 {
                     case "Byte":
                         newRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
-                        newRow.GetCell(column.Ordinal).SetCellType(CellType.NUMERIC);
+                        newRow.GetCell(column.Ordinal).SetCellType(CellType.Numeric);
                         break;
                     case "Int32":
                         newRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
@@ -1218,8 +1228,8 @@ public abstract class ProjBasePage : System.Web.UI.Page
             HSSFCellStyle style_h = (HSSFCellStyle)workbook.CreateCellStyle();
             style_h.SetFont(fontInfo);
             style_h.WrapText = true;//自動換行
-            style_h.Alignment = HorizontalAlignment.CENTER_SELECTION;
-            style_h.FillForegroundColor = HSSFColor.LIGHT_ORANGE.index;
+            style_h.Alignment = HorizontalAlignment.CenterSelection;
+            style_h.FillForegroundColor = HSSFColor.LightOrange.Index;
 
             HSSFCellStyle style_i = (HSSFCellStyle)workbook.CreateCellStyle();
             // This method uses "#" for Int32 columns, while the single-table export uses "0". With
@@ -1256,7 +1266,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                     {
                         case "Byte":
                             newRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
-                            newRow.GetCell(column.Ordinal).SetCellType(CellType.NUMERIC);
+                            newRow.GetCell(column.Ordinal).SetCellType(CellType.Numeric);
                             break;
                         case "Int32":
                             newRow.CreateCell(column.Ordinal).SetCellValue(Convert.ToDouble(row[column].ToString()));
@@ -1332,10 +1342,9 @@ public abstract class ProjBasePage : System.Web.UI.Page
         }
         cellCount = table.Columns.Count;
 
-        // Data rows start after the sheet's first row, not after HeaderRowIndex. Empty rows still
-        // add a blank DataRow. Cell positions map straight to column indexes, so a gap in the
+        // Data rows start after HeaderRowIndex. Empty rows still add a blank DataRow. Cell positions map straight to column indexes, so a gap in the
         // header moves later columns.
-        for (int i = (sheet.FirstRowNum + 1); i < sheet.LastRowNum + 1; i++)
+        for (int i = (HeaderRowIndex + 1); i < sheet.LastRowNum + 1; i++)
         {
             HSSFRow row = (HSSFRow)sheet.GetRow(i);
             DataRow dataRow = table.NewRow();
@@ -1378,7 +1387,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         }
         cellCount = table.Columns.Count;
 
-        for (int i = (sheet.FirstRowNum + 1); i < sheet.LastRowNum + 1; i++)
+        for (int i = (HeaderRowIndex + 1); i < sheet.LastRowNum + 1; i++)
         {
             HSSFRow row = (HSSFRow)sheet.GetRow(i);
             DataRow dataRow = table.NewRow();

@@ -316,24 +316,15 @@ public class UserInfo
 
     private string AuthorityQueryString(string role, string group, string team)
     {
-        // Builds a SQL-style quoted list. For example, role "R1", group "G1" and team "T1,T2" give
-        // "'R1','G1','T1','T2'". If all three are blank, the result is "''".
+        // Builds a SQL-style quoted list of the user id and every role, group and team id. For
+        // example, user "u01", role "R1", group "G1,G2" and team "T1" give "'u01','R1','G1','G2','T1'".
         List<string> lst = new List<String>();
-        if (role.Trim() != "")
+        lst.Add(this.login_UserId);
+        foreach (string id in (role + "," + group + "," + team).Split(','))
         {
-            // Role and group are added whole without splitting. A role of "R1,R2" becomes the
-            // single item 'R1,R2', while team is split item by item below.
-            lst.Add(role);
-        }
-        if (group.Trim() != "")
-        {
-            lst.Add(group);
-        }
-        foreach (string team1 in team.Split(','))
-        {
-            if (team1.Trim() != "")
+            if (id.Trim() != "")
             {
-                lst.Add(team1);
+                lst.Add(id.Trim());
             }
         }
         return "'" + string.Join("','", lst.ToArray()) + "'";
@@ -346,9 +337,8 @@ public class UserInfo
     /// <returns></returns>
     public static bool InAuthorityGroup(string group)
     {
-        // Quotes are removed and the string is wrapped in commas, so "G1" matches ",R1,G1,T1," but
-        // not "G10". Because unsplit role or group lists still contain commas, each id inside them
-        // matches too.
+        // Quotes are removed and the string is wrapped in commas, so "G1" matches ",u01,R1,G1,T1,"
+        // but not "G10".
         return ("," + GetCurrent().login_Authority + ",").Replace("'", "").Contains("," + group + ",");
     }
 
