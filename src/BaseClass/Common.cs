@@ -115,8 +115,9 @@ namespace BaseClass
         /// </summary>
         public static void WriteTextFile(string sPath, string sText, FileMode mode, bool bCreateFolder)
         {
+            sPath = sPath.Replace('\\', Path.DirectorySeparatorChar);
             if (bCreateFolder)
-                Directory.CreateDirectory(Path.GetDirectoryName(sPath.Replace('\\', Path.DirectorySeparatorChar)));
+                Directory.CreateDirectory(Path.GetDirectoryName(sPath));
             using (StreamWriter sw = new StreamWriter(new FileStream(sPath, mode, FileAccess.Write), Encoding.UTF8))
             {
                 sw.Write(sText);

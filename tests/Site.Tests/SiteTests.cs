@@ -29,4 +29,57 @@ public class SiteTests
         Assert.Contains("project.l10n_common=", r.Text);
         Assert.True(SiteFixture.Sql("select count(*) from SYS_LOG where LOG_USERID='admin' and LOG_VISITPAGENO='HOME' and LOG_END is null").Rows[0][0].ToString() != "0");
     }
+
+    [Fact]
+    public void Wrong_or_empty_sign_in_stays_on_the_page()
+    {
+        Browser b = new Browser(this.m_Site.Host);
+        foreach (string[] pair in new[] { new[] { "admin", "wrong" }, new[] { "nobody", "x" }, new[] { "admin", "" }, new[] { "ADMIN", "admin123" } })
+        {
+            Reply r = b.SignIn(pair[0], pair[1]);
+            Assert.Equal(200, r.Status);
+            Assert.Contains("帳號或密碼錯誤", r.Text);
+        }
+    }
+
+    [Fact]
+    public void A_user_without_the_grant_gets_the_error_region()
+    {
+        Browser b = new Browser(this.m_Site.Host);
+        Assert.Equal(302, b.SignIn("guest", "guest123").Status);
+        string page = b.Get("Setting/Home/Default.aspx").Text;
+        Assert.Contains("<div class='divErrorRegion' style='display:none'><span l10n='{l10n_Common.accessDeny}'></span></div>", page);
+        Assert.True(page.Contains("window.open('http://127.0.0.1/App/index.aspx','_top')"), page);
+        Assert.DoesNotContain("userName", page);
+        Assert.Contains("accessDeny", new Browser(this.m_Site.Host).Get("Setting/Home/Default.aspx").Text);
+    }
+
+    [Fact]
+    public void Sign_out_folds_the_log_and_ends_the_session()
+    {
+        Browser b = new Browser(this.m_Site.Host);
+        b.SignIn("admin", "admin123");
+        b.Get("Setting/Home/Default.aspx");
+        Reply r = b.Get("Common/LogOut.aspx");
+        Assert.Equal(302, r.Status);
+        Assert.Contains("/App/index.aspx", r.Headers);
+        Assert.Equal("0", SiteFixture.Sql("select count(*) from SYS_LOG where LOG_USERID='admin'").Rows[0][0].ToString());
+        Assert.NotEqual("0", SiteFixture.Sql("select count(*) from SYS_COUNTUSER where CU_USERID='admin' and CU_PAGE>0").Rows[0][0].ToString());
+        Assert.Contains("accessDeny", b.Get("Setting/Home/Default.aspx").Text);
+    }
+
+    [Fact]
+    public void Without_debug_the_page_loads_the_bundle_through_js_axd()
+    {
+        Browser b = new Browser(this.m_Site.Release());
+        b.SignIn("admin", "admin123");
+        string page = b.Get("Setting/Home/Default.aspx").Text;
+        Assert.Contains("<script src='http://127.0.0.1/App/Scripts/js.axd?path=script.js' id='script'>", page);
+        Assert.Contains("project.debug=false", page);
+        Assert.DoesNotContain("jquery-core.min.js", page);
+        Reply js = b.Get("Scripts/js.axd?path=script.js");
+        Assert.Equal(200, js.Status);
+        Assert.Contains("$.fn.setPage", js.Text);
+        Assert.Equal(404, b.Get("Scripts/js.axd?path=../web.config").Status);
+    }
 }
