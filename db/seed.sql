@@ -1,6 +1,6 @@
 -- The plainest data the start needs. Sign in as admin / admin123 (guest / guest123 has no grant).
 -- SystemKind is '', so the system-type columns hold ''.
-insert into SYS_INI (INI_SYSTYPE, INI_TIMEOUT) values ('', 20);
+insert into SYS_INI (INI_SYSTYPE, INI_TIMEOUT) values ('', 30);
 insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_NAME, UB_DEPT, UB_SYSTYPE, UB_GROUP, UB_BASETYPE, UB_STARTDATE, UB_ENDDATE, UB_NOTE, UB_THEME, UB_APPSETTING, UB_UPDDATE, UB_UPDUSER)
 values ('admin', 'UPkGBL9rXe1tgQrtT1I7Vw==', '系統管理者', '', 'staff', 'G01', '', '1000101', '1991231', '', '', '', getdate(), 'admin'),
        ('guest', 'oqQ5kAegtMzdGfXkcc01Yg==', '訪客', '', 'staff', '', '', '1000101', '1991231', '', '', '', getdate(), 'admin');
