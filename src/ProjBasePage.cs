@@ -419,7 +419,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         {
             // Each theme folder becomes 'name':'name', so project.JQueryUI maps every installed
             // theme to itself.
-            string f = "'" + files[i].Replace(Request.PhysicalApplicationPath + @"Css\JQueryUI\", "") + "'";
+            string f = "'" + Path.GetFileName(files[i]) + "'";
             files[i] = f + ":" + f;
         }
         string link = "<script id='JQueryUI'>project.JQueryUI={" + string.Join(",", files) + "};<\\/script>";

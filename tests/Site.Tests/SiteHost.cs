@@ -116,6 +116,11 @@ class WorkerRequest : SimpleWorkerRequest
 /// </summary>
 public class ProbePage : ProjBasePage
 {
+    public void SetEncryption(bool on)
+    {
+        this.EnableEncryption = on;
+    }
+
     protected override void OnLoad(EventArgs e)
     {
         base.OnLoad(e);
