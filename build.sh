@@ -28,7 +28,8 @@ bash db/setup.sh
 
 case "${1:-}" in
   test)
-    dotnet test tests/Site.Tests/Site.Tests.csproj -nologo
+    dotnet test tests/Site.Tests/Site.Tests.csproj -nologo | tee /tmp/site-tests.log
+    sed -n 's/.*Failed: *\([0-9]*\), Passed: *\([0-9]*\),.*/\2 passed, \1 failed/p' /tmp/site-tests.log
     ;;
   start)
     port=${PORT:-8080}

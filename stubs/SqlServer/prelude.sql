@@ -25,6 +25,12 @@ language sql immutable as 'select $1 || $2';
 drop operator if exists + (text, text);
 create operator + (leftarg = text, rightarg = text, function = tsql_concat);
 
+-- SQL Server converts a character column compared with a number to int (and fails on text).
+create or replace function tsql_eq_int(citext, integer) returns boolean
+language sql immutable as 'select $1::text::integer = $2';
+drop operator if exists = (citext, integer);
+create operator = (leftarg = citext, rightarg = integer, function = tsql_eq_int);
+
 -- dbo.sysobjects, syscolumns and systypes over the catalog. Character columns are domains named
 -- like nvarchar_50 (see TSql.Translate), which give back the declared type and length.
 create schema if not exists dbo;
