@@ -133,22 +133,16 @@ namespace BaseClass.Data
         }
 
         /// <summary>
-        /// 取得資料表，成功即傳回 true (可為空)
+        /// 執行一個指令：失敗時記錄 Exception、觸發 Error 並傳回 false
         /// </summary>
-        public bool GetDataTable(ref DataTable dt, string sql, DBParam[] prms)
+        private bool Run(string sql, DBParam[] prms, Action<DbCommand> action)
         {
             this.Exception = null;
             DbCommand cmd = null;
             try
             {
-                if (dt == null)
-                    dt = new DataTable();
-                else
-                    dt.Reset();
                 cmd = this.CreateCommand(sql, prms);
-                DbDataAdapter da = this.m_Factory.CreateDataAdapter();
-                da.SelectCommand = cmd;
-                da.Fill(dt);
+                action(cmd);
                 return true;
             }
             catch (Exception ex)
@@ -160,6 +154,24 @@ namespace BaseClass.Data
             {
                 this.EndCommand(cmd);
             }
+        }
+
+        /// <summary>
+        /// 取得資料表，成功即傳回 true (可為空)
+        /// </summary>
+        public bool GetDataTable(ref DataTable dt, string sql, DBParam[] prms)
+        {
+            if (dt == null)
+                dt = new DataTable();
+            else
+                dt.Reset();
+            DataTable table = dt;
+            return this.Run(sql, prms, cmd =>
+            {
+                DbDataAdapter da = this.m_Factory.CreateDataAdapter();
+                da.SelectCommand = cmd;
+                da.Fill(table);
+            });
         }
 
         /// <summary>
@@ -187,25 +199,14 @@ namespace BaseClass.Data
         /// </summary>
         public T QueryFld<T>(string sql, DBParam[] prms, T defaultValue)
         {
-            this.Exception = null;
-            DbCommand cmd = null;
-            try
+            T result = defaultValue;
+            this.Run(sql, prms, cmd =>
             {
-                cmd = this.CreateCommand(sql, prms);
                 object value = cmd.ExecuteScalar();
-                if (value == null || value == DBNull.Value)
-                    return defaultValue;
-                return (T)System.Convert.ChangeType(value, typeof(T));
-            }
-            catch (Exception ex)
-            {
-                this.OnError(ex);
-                return defaultValue;
-            }
-            finally
-            {
-                this.EndCommand(cmd);
-            }
+                if (value != null && value != DBNull.Value)
+                    result = (T)System.Convert.ChangeType(value, typeof(T));
+            });
+            return result;
         }
 
         /// <summary>
@@ -213,23 +214,7 @@ namespace BaseClass.Data
         /// </summary>
         public bool ExecuteSQL(string sql, DBParam[] prms)
         {
-            this.Exception = null;
-            DbCommand cmd = null;
-            try
-            {
-                cmd = this.CreateCommand(sql, prms);
-                cmd.ExecuteNonQuery();
-                return true;
-            }
-            catch (Exception ex)
-            {
-                this.OnError(ex);
-                return false;
-            }
-            finally
-            {
-                this.EndCommand(cmd);
-            }
+            return this.Run(sql, prms, cmd => cmd.ExecuteNonQuery());
         }
 
         /// <summary>

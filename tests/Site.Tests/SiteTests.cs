@@ -55,6 +55,23 @@ public class SiteTests
     }
 
     [Fact]
+    public void Grants_to_the_user_id_or_to_a_second_group_open_the_page()
+    {
+        SiteFixture.Sql(@"delete from SYS_USERBASE where UB_USERID in ('nurse', 'clerk'); delete from SYS_GRPUSER where GU_USERID='clerk';
+            delete from SYS_GRP where GRP_ID in ('G02', 'G03'); delete from SYS_PGMGRP where PG_GRPID in ('nurse', 'G02');
+            insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_NAME) values ('nurse', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Nurse'), ('clerk', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Clerk');
+            insert into SYS_GRP (GRP_SYSTYPE, GRP_ID, GRP_TYPE) values ('', 'G03', 'group'), ('', 'G02', 'group');
+            insert into SYS_GRPUSER values ('', 'G03', 'clerk'), ('', 'G02', 'clerk');
+            insert into SYS_PGMGRP values ('', 'HOME', 'nurse', getdate(), 'admin'), ('', 'HOME', 'G02', getdate(), 'admin');");
+        foreach (string user in new[] { "nurse", "clerk" })
+        {
+            Browser b = new Browser(this.m_Site.Host);
+            b.SignIn(user, "guest123");
+            Assert.Contains("id=\"userName\"", b.Get("Setting/Home/Default.aspx").Text);
+        }
+    }
+
+    [Fact]
     public void Sign_out_folds_the_log_and_ends_the_session()
     {
         Browser b = new Browser(this.m_Site.Host);
