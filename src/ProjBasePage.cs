@@ -1342,8 +1342,8 @@ public abstract class ProjBasePage : System.Web.UI.Page
         }
         cellCount = table.Columns.Count;
 
-        // Data rows start after HeaderRowIndex. Empty rows still add a blank DataRow. Cell positions map straight to column indexes, so a gap in the
-        // header moves later columns.
+        // Data rows start after HeaderRowIndex. Empty rows still add a blank DataRow. Cell positions
+        // map straight to column indexes, so a gap in the header moves later columns.
         for (int i = (HeaderRowIndex + 1); i < sheet.LastRowNum + 1; i++)
         {
             HSSFRow row = (HSSFRow)sheet.GetRow(i);
