@@ -217,7 +217,7 @@ public class PageTests
     [Fact]
     public void Pdf_exports_end_at_the_licence_refusal()
     {
-        File.Delete(SiteFixture.SitePath + "/Data/Log/Error" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+        File.Delete(SiteFixture.ErrorLog);
         Reply r = this.m_Browser.Get("Test/Probe/Probe.aspx", p =>
         {
             ProjBasePage.ExportUrlPdf("a.pdf", "ftp://nowhere/a", p, p);
@@ -229,6 +229,6 @@ public class PageTests
         Assert.Contains("newAlert('網址請加http');", r.Text);
         Assert.Contains("newAlert('EO.Pdf license key is invalid.');", r.Text);
         Assert.DoesNotContain("Content-Disposition", r.Headers);
-        Assert.Contains("ExportHtmlPdf", File.ReadAllText(SiteFixture.SitePath + "/Data/Log/Error" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+        Assert.Contains("ExportHtmlPdf", File.ReadAllText(SiteFixture.ErrorLog));
     }
 }

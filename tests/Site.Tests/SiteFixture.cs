@@ -23,6 +23,12 @@ public class SiteFixture
     public readonly SiteHost Host = (SiteHost)ApplicationHost.CreateApplicationHost(typeof(SiteHost), "/App", SitePath);
     private SiteHost m_Release;
 
+    /// <summary>Today's error log that ProjSettings.WriteErrorLog appends to.</summary>
+    public static string ErrorLog
+    {
+        get { return SitePath + "/Data/Log/Error" + DateTime.Now.ToString("yyyyMMdd") + ".log"; }
+    }
+
     public SiteHost Release()
     {
         if (this.m_Release == null)

@@ -9,12 +9,10 @@ using Xunit;
 [Collection("site")]
 public class UserSettingsTests
 {
-    private readonly SiteFixture m_Site;
     private readonly Browser m_Browser;
 
     public UserSettingsTests(SiteFixture site)
     {
-        this.m_Site = site;
         this.m_Browser = new Browser(site.Host);
         SiteFixture.Sql(@"
             delete from SYS_USERBASE where UB_USERID not in ('admin', 'guest');
@@ -54,10 +52,9 @@ public class UserSettingsTests
     [Fact]
     public void Error_log_file_always_and_a_row_only_for_other_hosts()
     {
-        string file = SiteFixture.SitePath + "/Data/Log/Error" + DateTime.Now.ToString("yyyyMMdd") + ".log";
         SiteFixture.Sql("delete from SYS_ERRORLOG");
         this.m_Browser.Run(p => { ProjSettings.WriteErrorLog(new Exception("local-fault")); return ""; });
-        Assert.Contains("local-fault", File.ReadAllText(file));
+        Assert.Contains("local-fault", File.ReadAllText(SiteFixture.ErrorLog));
         Assert.Equal("0", Scalar("select count(*) from SYS_ERRORLOG"));
 
         this.m_Browser.RemoteAddress = "127.0.0.2";
@@ -71,7 +68,7 @@ public class UserSettingsTests
     public void Db_errors_of_the_page_reach_the_error_log()
     {
         this.m_Browser.Run(p => p.Ap_SqlDB.ExecuteSQL("update no_such_table_x set a=1", null).ToString());
-        Assert.Contains("no_such_table_x", File.ReadAllText(SiteFixture.SitePath + "/Data/Log/Error" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+        Assert.Contains("no_such_table_x", File.ReadAllText(SiteFixture.ErrorLog));
     }
 
     [Fact]
@@ -138,7 +135,7 @@ public class UserSettingsTests
             this.m_Browser.Run(p => string.Join("|", UserInfo.GetDeptName("D01"), UserInfo.GetDeptName("D09"), UserInfo.GetAttachID("admin", ""), UserInfo.GetAttachID("admin", "X"),
                 UserInfo.GetAttachID("guest", ""), UserInfo.GetRocId("admin"), UserInfo.GetRocId("guest"), UserInfo.GetUserAttr("admin", "UPF_GENDER"))));
         Assert.Equal("|系統管理者", this.m_Browser.Run(p => UserInfo.GetUserAttr("admin", "NO_SUCH_COLUMN") + "|" + UserInfo.GetUserAttr("admin", "UB_NAME")));
-        Assert.Contains("NO_SUCH_COLUMN", File.ReadAllText(SiteFixture.SitePath + "/Data/Log/Error" + DateTime.Now.ToString("yyyyMMdd") + ".log"));
+        Assert.Contains("NO_SUCH_COLUMN", File.ReadAllText(SiteFixture.ErrorLog));
     }
 
     [Fact]
