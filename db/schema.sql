@@ -27,3 +27,7 @@ create table SGY_Operative (TRANS_ID nvarchar(20), Operative_No nvarchar(20), Ap
 create table SGY_ICU_VISTS (TRANS_ID nvarchar(20), ICU_No nvarchar(20), Days int);
 create table SGY_Postoperative (TRANS_ID nvarchar(20), Complication nvarchar(50));
 create table SGY_Mortality (TRANS_ID nvarchar(20), Death nvarchar(1));
+create table SGY_Preoperative_Examine (TRANS_ID nvarchar(20), Examine_No nvarchar(20), Hemoglobin int);
+create table SGY_Postoperative_Examine (TRANS_ID nvarchar(20), Examine_No nvarchar(20), Creatinine int);
+create table SGY_Discharge (TRANS_ID nvarchar(20), Discharge_Status nvarchar(20));
+create table SGY_Readmission (TRANS_ID nvarchar(20), Readmitted nvarchar(1));

@@ -360,7 +360,7 @@ public class Basic
                 }
 
                 //建立 join table
-                if (!strTableS.Contains(" left join " + item["CP_TABLENAME"]))
+                if (!strTableS.Contains(" left join " + item["CP_TABLENAME"] + " on "))
                     strTableS += @"
  left join " + item["CP_TABLENAME"] + " on " + item["CP_TABLENAME"] + ".TRANS_ID=R.Trans_ID" + strKeyName;
 

@@ -17,9 +17,9 @@ public class BuildControl
         StringBuilder sb = new StringBuilder();
         foreach (DataRow dr in ProjSettings.GetWordTypeTable(sPrefix, sType).Rows)
         {
-            string sValue = BaseClass.Html.ConvertJSString(dr["value"].ToString(), false);
+            string sValue = System.Web.HttpUtility.JavaScriptStringEncode(dr["value"].ToString());
             sb.Append(sb.Length == 0 ? "[" : ",");
-            sb.Append("{\"value\":\"" + sValue + "\",\"text\":\"" + BaseClass.Html.ConvertJSString(dr["text"].ToString(), false) + "\",\"l10n\":\"" + l10nTable + "." + sType + "_" + sValue + "\"}");
+            sb.Append("{\"value\":\"" + sValue + "\",\"text\":\"" + System.Web.HttpUtility.JavaScriptStringEncode(dr["text"].ToString()) + "\",\"l10n\":\"" + l10nTable + "." + sType + "_" + sValue + "\"}");
         }
         return sb.Length == 0 ? "[]" : sb.Append("]").ToString();
     }

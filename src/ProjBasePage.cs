@@ -155,13 +155,17 @@ public abstract class ProjBasePage : System.Web.UI.Page
                     this.Title = this.Ap_ProgramName;
                 }
                 // Each visit of a signed-in user is logged; UserInfo.WriteLog and DoStatistics fold these rows.
+                // The user's open row ends as the new one starts, so each user keeps one open row.
                 if (UserInfo.IsLogin)
                 {
                     BaseClass.Data.DBParams ndbp3 = new BaseClass.Data.DBParams();
                     ndbp3.Add(new BaseClass.Data.DBParam("@LOG_SYSTYPE", ProjSettings.SystemKind));
                     ndbp3.Add(new BaseClass.Data.DBParam("@LOG_USERID", UserInfo.GetCurrent().login_UserId));
+                    ndbp3.Add(new BaseClass.Data.DBParam("@LOG_SYSTYPE", ProjSettings.SystemKind));
+                    ndbp3.Add(new BaseClass.Data.DBParam("@LOG_USERID", UserInfo.GetCurrent().login_UserId));
                     ndbp3.Add(new BaseClass.Data.DBParam("@LOG_VISITPAGENO", this.Ap_ProgramId));
-                    this.Ap_SqlDB.ExecuteSQL(" insert into SYS_LOG (LOG_SYSTYPE, LOG_USERID, LOG_START, LOG_END, LOG_VISITPAGENO) values (?, ?, getdate(), null, ?)", ndbp3.ToArray());
+                    this.Ap_SqlDB.ExecuteSQL(" update SYS_LOG set LOG_END=getdate() where LOG_SYSTYPE=? and LOG_USERID=? and LOG_END is null;"
+                        + " insert into SYS_LOG (LOG_SYSTYPE, LOG_USERID, LOG_START, LOG_END, LOG_VISITPAGENO) values (?, ?, getdate(), null, ?)", ndbp3.ToArray(), true);
                 }
             }
             else

@@ -1,7 +1,7 @@
 <%@ Page Language="C#" %>
 <script runat="server">
     /// <summary>
-    /// 登入：密碼與 CreateNewID 存入的方式相同 (AESEncode)，通過後寫入 Session 並記錄瀏覽
+    /// 登入：密碼與 CreateNewID 存入的方式相同 (AESEncode)，今天須在帳號的起迄日內，通過後寫入 Session 並記錄瀏覽
     /// </summary>
     protected void btnLogin_Click(object sender, EventArgs e)
     {
@@ -9,7 +9,8 @@
         BaseClass.Data.DB db = BaseClass.Data.DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.ProjSystem));
         BaseClass.Data.DBParams dbParams = new BaseClass.Data.DBParams();
         dbParams.Add(new BaseClass.Data.DBParam("@UB_USERID", sUserId));
-        string sPwd = db.QueryFld<string>(" select UB_PWD from SYS_USERBASE where UB_USERID collate Chinese_Taiwan_Stroke_CS_AS=?", dbParams.ToArray(), "");
+        dbParams.Add(new BaseClass.Data.DBParam("@TODAY", BaseClass.Date.GetCurrentRocDate()));
+        string sPwd = db.QueryFld<string>(" select UB_PWD from SYS_USERBASE where UB_USERID collate Chinese_Taiwan_Stroke_CS_AS=? and ? between UB_STARTDATE and UB_ENDDATE", dbParams.ToArray(), "");
         if (sUserId == "" || txtPwd.Text == "" || sPwd == "" || sPwd != BaseClass.Text.Encryption.AESEncode(txtPwd.Text, ProjSettings.SystemEncryptkey))
         {
             lblMsg.Text = "帳號或密碼錯誤";

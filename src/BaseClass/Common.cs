@@ -171,7 +171,7 @@ namespace BaseClass.Text
         }
 
         /// <summary>
-        /// 解密，失敗時傳回錯誤訊息
+        /// 解密，失敗時傳回空字串
         /// </summary>
         public static string AESDecode(string sText, string sKey)
         {
@@ -185,9 +185,9 @@ namespace BaseClass.Text
                     return Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(data, 0, data.Length));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                return "";
             }
         }
     }

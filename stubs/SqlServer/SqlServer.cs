@@ -45,6 +45,27 @@ namespace SqlServerStandIn
 
     public sealed class SqlServerDataAdapter : DbDataAdapter
     {
+        /// <summary>
+        /// PostgreSQL folds unquoted names to lower case; SQL Server keeps the spelling the query
+        /// wrote, so each such column takes its first spelling in the SQL text.
+        /// </summary>
+        protected override int Fill(DataTable[] dataTables, int startRecord, int maxRecords, IDbCommand command, CommandBehavior behavior)
+        {
+            int rows = base.Fill(dataTables, startRecord, maxRecords, command, behavior);
+            foreach (DataTable dt in dataTables)
+                foreach (DataColumn col in dt.Columns)
+                {
+                    Match m = Regex.Match(command.CommandText, @"(?<![\w@])" + Regex.Escape(col.ColumnName) + @"(?!\w)", RegexOptions.IgnoreCase);
+                    if (m.Success && col.ColumnName == col.ColumnName.ToLowerInvariant())
+                    {
+                        // A change of case alone leaves the old name registered in the table (a
+                        // later Reset and Fill then finds it taken), so the name passes another first.
+                        col.ColumnName = m.Value + "\u0001";
+                        col.ColumnName = m.Value;
+                    }
+                }
+            return rows;
+        }
     }
 
     public sealed class SqlServerConnection : DbConnection

@@ -95,6 +95,7 @@ public class BasicTests
     [Fact]
     public void Surgery_columns_for_the_dialog()
     {
+        SiteFixture.Sql("update BSC_WORD set WD_NAME='Patient''s refusal' where WD_TYPE='YN' and WD_CODE='N'");
         string s = this.m_Browser.Run(p =>
         {
             DataTable tables;
@@ -103,13 +104,14 @@ public class BasicTests
                 + Rows(tables, "CP_SURGERYGROUP", "CP_TABLENAME") + "|" + new Basic().GetSurgeryColumns("", out tables).Rows.Count + "|" + (new Basic().GetSurgeryColumns("S9", out tables) == null);
         });
         Assert.Equal("Preoperative,Smoking,nvarchar,1;Preoperative,Height,int,10;Operative,Approach,nvarchar,20;ICU_VISTS,Days,int,10;Mortality,Death,nvarchar,1|"
-            + "[{\"value\":\"Y\",\"text\":\"Yes\",\"l10n\":\"l10n_Word_BSC.YN_Y\"},{\"value\":\"N\",\"text\":\"No\",\"l10n\":\"l10n_Word_BSC.YN_N\"}]||"
+            + "[{\"value\":\"Y\",\"text\":\"Yes\",\"l10n\":\"l10n_Word_BSC.YN_Y\"},{\"value\":\"N\",\"text\":\"Patient\\u0027s refusal\",\"l10n\":\"l10n_Word_BSC.YN_N\"}]||"
             + "Preoperative,Preoperative;Intraoperative,Operative;Intraoperative,ICU_VISTS;Postoperative,Mortality|6|True", s);
     }
 
     [Fact]
     public void Surgery_sql_runs_with_its_joins()
     {
+        SiteFixture.Sql("insert into SYS_COMPARISON (CP_COMPARISONID, CP_SURGERYGROUP, CP_TABLENAME, CP_COLUMNNAME, CP_ORDER) values ('C7', 'Preoperative', 'SGY_Preoperative_Examine', 'Hemoglobin', 0); insert into BSC_SGYCP values ('S1', 'C7')");
         string s = this.m_Browser.Run(p =>
         {
             string sql = new Basic().GetSurgerySql("H1", "T100", "2");

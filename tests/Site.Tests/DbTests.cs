@@ -33,11 +33,11 @@ public class DbTests
     [Fact]
     public void GetDataTable_and_QueryFld_on_empty_and_failed_queries()
     {
-        Assert.Equal("True 0|Two|none|-1|1", this.m_Browser.Run(p =>
+        Assert.Equal("True 0 Trans_ID|Two|none|-1|1", this.m_Browser.Run(p =>
         {
             DB db = DB.CreateDB(ProjSettings.GetSqlClientConnSettings(ProjSettings.DsnKinds.ProjSystem));
             DataTable dt = null;
-            string s = db.GetDataTable(ref dt, "select * from SYS_DEPT where DPT_DEPTCODE=@C", new[] { new DBParam("@C", "none") }) + " " + dt.Rows.Count;
+            string s = db.GetDataTable(ref dt, "select Trans_ID from Seek_Medical_Advice_Record where Trans_ID=@C", new[] { new DBParam("@C", "none") }) + " " + dt.Rows.Count + " " + dt.Columns[0].ColumnName;
             s += "|" + db.QueryFld<string>("select DPT_DEPTNAME from SYS_DEPT where DPT_DEPTCODE=@C", new[] { new DBParam("@C", "T2") }, "none");
             s += "|" + db.QueryFld<string>("select DPT_DEPTNAME from SYS_DEPT where DPT_DEPTCODE=@C", new[] { new DBParam("@C", "T9") }, "none");
             s += "|" + db.QueryFld<int>("select count(*) from nosuch", null, -1);

@@ -47,6 +47,7 @@ public class PageTests
             this.m_Browser.Cookie = "theme=Green; lang=en-US";
             string page = this.m_Browser.Get("Test/Probe/Probe.aspx").Text;
             Assert.Contains("project.currentTheme='Green';project.currentLang='en-US';", page);
+            Assert.Contains("project.l10n_common={'accessDeny':'You do not have permission", page);
             Assert.Contains("Css/JQueryUI/Green/jquery-ui-official.custom.min.css", page);
             this.m_Browser.Cookie = "theme=..; lang=xx-nowhere";
             Assert.Contains("project.currentTheme='Blue-Effie';project.currentLang='zh-TW';", this.m_Browser.Get("Test/Probe/Probe.aspx").Text);
@@ -90,10 +91,10 @@ public class PageTests
     [Fact]
     public void Query_string_session_and_url_coding()
     {
-        Assert.Equal("1+1|5|7|undefined|dflt|http://x/?a=1&b=2|v|none", this.m_Browser.Run(p => string.Join("|",
+        Assert.Equal("1+1|5|7|undefined|dflt|http://x/?a=1&b=2|dflt|v|none", this.m_Browser.Run(p => string.Join("|",
             p.GetQueryString("plus", ""), p.GetQueryString("n", 0), p.GetQueryString("missing", 7), p.GetQueryString("u", "dflt"), p.GetQueryString("empty", "dflt"),
-            p.GetQueryString("enc", "", true), Session(p), p.GetSession("other", "none")),
-            "plus=1%2B1&n=5&u=undefined&empty=&enc=" + HttpUtility.UrlEncode(BaseClass.Text.Encryption.AESEncode("http://x/?a=1&b=2", ProjSettings.SystemEncryptkey))));
+            p.GetQueryString("enc", "", true), p.GetQueryString("bad", "dflt", true), Session(p), p.GetSession("other", "none")),
+            "plus=1%2B1&n=5&u=undefined&empty=&bad=garbage&enc=" + HttpUtility.UrlEncode(BaseClass.Text.Encryption.AESEncode("http://x/?a=1&b=2", ProjSettings.SystemEncryptkey))));
 
         Reply post = this.m_Browser.Send("POST", "Test/Probe/Probe.aspx", "a=x%2By&b=null&c=3&d=undefined",
             p => string.Join("|", p.GetQueryString("a", ""), p.GetQueryString("b", "absent"), p.GetQueryString("c", 0), p.GetQueryString("d", "absent")));

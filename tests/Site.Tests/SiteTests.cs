@@ -31,10 +31,12 @@ public class SiteTests
     }
 
     [Fact]
-    public void Wrong_or_empty_sign_in_stays_on_the_page()
+    public void Wrong_empty_or_closed_sign_in_stays_on_the_page()
     {
         Browser b = new Browser(this.m_Site.Host);
-        foreach (string[] pair in new[] { new[] { "admin", "wrong" }, new[] { "nobody", "x" }, new[] { "admin", "" }, new[] { "ADMIN", "admin123" } })
+        SiteFixture.Sql("delete from SYS_USERBASE where UB_USERID='gone'; insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_STARTDATE, UB_ENDDATE) values ('gone', 'oqQ5kAegtMzdGfXkcc01Yg==', '1000101', '1991231')");
+        b.Run(p => { UserInfo.CloseID("gone"); return ""; });
+        foreach (string[] pair in new[] { new[] { "admin", "wrong" }, new[] { "nobody", "x" }, new[] { "admin", "" }, new[] { "ADMIN", "admin123" }, new[] { "gone", "guest123" } })
         {
             Reply r = b.SignIn(pair[0], pair[1]);
             Assert.Equal(200, r.Status);
@@ -59,7 +61,7 @@ public class SiteTests
     {
         SiteFixture.Sql(@"delete from SYS_USERBASE where UB_USERID in ('nurse', 'clerk'); delete from SYS_GRPUSER where GU_USERID='clerk';
             delete from SYS_GRP where GRP_ID in ('G02', 'G03'); delete from SYS_PGMGRP where PG_GRPID in ('nurse', 'G02');
-            insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_NAME) values ('nurse', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Nurse'), ('clerk', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Clerk');
+            insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_NAME, UB_STARTDATE, UB_ENDDATE) values ('nurse', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Nurse', '1000101', '1991231'), ('clerk', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Clerk', '1000101', '1991231');
             insert into SYS_GRP (GRP_SYSTYPE, GRP_ID, GRP_TYPE) values ('', 'G03', 'group'), ('', 'G02', 'group');
             insert into SYS_GRPUSER values ('', 'G03', 'clerk'), ('', 'G02', 'clerk');
             insert into SYS_PGMGRP values ('', 'HOME', 'nurse', getdate(), 'admin'), ('', 'HOME', 'G02', getdate(), 'admin');");
@@ -72,16 +74,21 @@ public class SiteTests
     }
 
     [Fact]
-    public void Sign_out_folds_the_log_and_ends_the_session()
+    public void Visits_keep_one_open_row_and_sign_out_folds_them()
     {
+        SiteFixture.Sql("delete from SYS_LOG; delete from SYS_COUNTUSER where CU_USERID='admin'");
         Browser b = new Browser(this.m_Site.Host);
         b.SignIn("admin", "admin123");
         b.Get("Setting/Home/Default.aspx");
+        b.Get("Setting/Home/Default.aspx");
+        Assert.Equal("1", SiteFixture.Sql("select count(*) from SYS_LOG where LOG_END is null").Rows[0][0].ToString());
+        new Browser(this.m_Site.Host).SignIn("guest", "guest123");
+        Assert.Equal("1", SiteFixture.Sql("select COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + DateTime.Now.ToString("yyyyMMdd") + "'").Rows[0][0].ToString());
         Reply r = b.Get("Common/LogOut.aspx");
         Assert.Equal(302, r.Status);
         Assert.Contains("/App/index.aspx", r.Headers);
         Assert.Equal("0", SiteFixture.Sql("select count(*) from SYS_LOG where LOG_USERID='admin'").Rows[0][0].ToString());
-        Assert.NotEqual("0", SiteFixture.Sql("select count(*) from SYS_COUNTUSER where CU_USERID='admin' and CU_PAGE>0").Rows[0][0].ToString());
+        Assert.Equal("1|2", string.Join("|", SiteFixture.Sql("select CU_VISIT, CU_PAGE from SYS_COUNTUSER where CU_USERID='admin'").Rows[0].ItemArray));
         Assert.Contains("accessDeny", b.Get("Setting/Home/Default.aspx").Text);
     }
 

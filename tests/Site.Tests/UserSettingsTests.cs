@@ -62,6 +62,11 @@ public class UserSettingsTests
         this.m_Browser.Run(p => { p.WriteErrorLog(new Exception("remote-again")); return ""; });
         Assert.Equal("1", Scalar("select (select EL_SN from SYS_ERRORLOG where EL_EXCEPTION='remote-again') - (select EL_SN from SYS_ERRORLOG where EL_EXCEPTION='remote-fault')"));
         Assert.Equal("127.0.0.2", Scalar("select EL_IP from SYS_ERRORLOG where EL_EXCEPTION='remote-fault'"));
+
+        this.m_Browser.RemoteAddress = "192.0.2.10";
+        Reply r = this.m_Browser.Get("Test/Probe/Probe.aspx", p => { throw new Exception("page-fault"); });
+        Assert.Contains("/App/Common/Error.aspx", r.Headers);
+        Assert.Contains("page-fault", File.ReadAllText(SiteFixture.ErrorLog));
     }
 
     [Fact]
@@ -185,12 +190,12 @@ public class UserSettingsTests
         string today = DateTime.Now.ToString("yyyyMMdd");
         SiteFixture.Sql(@"delete from SYS_LOG; delete from SYS_COUNT; delete from SYS_COUNTUSER; delete from SYS_COUNTPAGE;
             insert into SYS_COUNT values ('', '20000101', 9, 4, 40, 0);
-            insert into SYS_LOG values ('', 'idle', dateadd(minute, -50, getdate()), null, 'P1'), ('', 'idle', dateadd(minute, -45, getdate()), null, 'P2'),
-                ('', 'busy', dateadd(minute, -5, getdate()), null, 'P1'), ('', 'busy', dateadd(minute, -3, getdate()), null, 'P1');");
+            insert into SYS_LOG values ('', 'idle', dateadd(minute, -50, getdate()), dateadd(minute, -45, getdate()), 'P1'), ('', 'idle', dateadd(minute, -45, getdate()), null, 'P2'),
+                ('', 'busy', dateadd(minute, -5, getdate()), dateadd(minute, -3, getdate()), 'P1'), ('', 'busy', dateadd(minute, -3, getdate()), null, 'P1');");
         this.m_Browser.Run(p => { UserInfo.WriteLog(); return ""; });
         Assert.Equal("0", Scalar("select count(*) from SYS_LOG where LOG_USERID='idle'"));
         Assert.Equal("1|2|25", string.Join("|", SiteFixture.Sql("select CU_VISIT, CU_PAGE, CU_VISITTIME from SYS_COUNTUSER where CU_USERID='idle'").Rows[0].ItemArray));
-        Assert.Equal("1|1|41|2", string.Join("|", SiteFixture.Sql("select COUNT_MAXONLINE, COUNT_TODAYTOTAL, COUNT_TOTAL, COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + today + "'").Rows[0].ItemArray));
+        Assert.Equal("1|1|41|1", string.Join("|", SiteFixture.Sql("select COUNT_MAXONLINE, COUNT_TODAYTOTAL, COUNT_TOTAL, COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + today + "'").Rows[0].ItemArray));
         this.m_Browser.Run(p => { UserInfo.WriteLog(); return ""; });
         Assert.Equal("2|42", string.Join("|", SiteFixture.Sql("select COUNT_TODAYTOTAL, COUNT_TOTAL from SYS_COUNT where COUNT_DATE='" + today + "'").Rows[0].ItemArray));
 
