@@ -55,8 +55,10 @@ namespace SqlServerStandIn
             foreach (DataTable dt in dataTables)
                 foreach (DataColumn col in dt.Columns)
                 {
+                    if (col.ColumnName != col.ColumnName.ToLowerInvariant())
+                        continue;
                     Match m = Regex.Match(command.CommandText, @"(?<![\w@])" + Regex.Escape(col.ColumnName) + @"(?!\w)", RegexOptions.IgnoreCase);
-                    if (m.Success && col.ColumnName == col.ColumnName.ToLowerInvariant())
+                    if (m.Success)
                     {
                         // A change of case alone leaves the old name registered in the table (a
                         // later Reset and Fill then finds it taken), so the name passes another first.
