@@ -376,7 +376,7 @@ public class Basic
 
             // {0} holds the selected columns and {1} the joins. {2}, {3} and {4} are quoted
             // literals rather than parameters. An empty hospital ID in {2} drops the hospital test
-            // on the Patient join.
+            // on the records.
             sbSql.Append(string.Format(@"
             select
 			--匯出時的基本欄位
@@ -401,9 +401,9 @@ public class Basic
             , SM_OPERATIVENO as Preoperative_Examine_Examine_No --預設與Operative_No相同
             , SM_OPERATIVENO as Postoperative_Examine_Examine_No --預設與Operative_No相同
             {0}
-            from Seek_Medical_Advice_Record R left join Patient P on ({2}='' or R.Hospital_ID={2}) and P.HOSPITAL_ID=R.Hospital_ID and P.PATIENT_ID=R.Patient_ID
+            from Seek_Medical_Advice_Record R left join Patient P on P.HOSPITAL_ID=R.Hospital_ID and P.PATIENT_ID=R.Patient_ID
             {1}
-            where R.Trans_ID={3}
+            where ({2}='' or R.Hospital_ID={2}) and R.Trans_ID={3}
             and (R.SM_OPERATIVENO={4})
             order by R.Patient_ID", 
                 (arrColumnsS.Count > 0)?(@"
@@ -480,7 +480,9 @@ public class Basic
             arrGroupParams.Add(strParamName);
             aParams.Add(new DBParam(strParamName, strGroup.Trim().Trim('\'')));
         }
-        sbSql.Append("select concat(GRP_BC, ',', GRP_SC) from SYS_GRP where GRP_TYPE=@GRP_TYPE and GRP_ID in (" + string.Join(", ", arrGroupParams.ToArray()) + ")");
+        // Each kind takes the highest value among the groups, so a right that any group holds
+        // counts.
+        sbSql.Append("select concat(max(GRP_BC), ',', max(GRP_SC)) from SYS_GRP where GRP_TYPE=@GRP_TYPE and GRP_ID in (" + string.Join(", ", arrGroupParams.ToArray()) + ")");
         // The fallback "," still splits into two parts, so the overload below can read index 1.
         strReturn = db.QueryFld<string>(sbSql.ToString(), aParams.ToArray(), ",");
         return strReturn;

@@ -217,10 +217,10 @@ public abstract class ProjBasePage : System.Web.UI.Page
             this.RegistScript("Scripts/js.axd?path=script.js", ref sb);
             if (File.Exists(this.Request.PhysicalPath.Replace(".aspx", ".js")))
             {
-                // Page name example: FilePath "/App/Order-Edit.aspx" gives "OrderEdit". The
-                // directory part, hyphens, dots and the trailing "aspx" are removed. Only that
-                // file name is swapped for the js.axd handler path, so the folder is kept.
-                string pageName = Regex.Replace(this.Request.FilePath, @"(.*\/)|(-)|(\.)|(aspx$)", string.Empty);
+                // Page name example: FilePath "/App/Order-Edit.aspx" gives "Order-Edit". The
+                // directory part and the trailing ".aspx" are removed. Only that file name is
+                // swapped for the js.axd handler path, so the folder is kept.
+                string pageName = Regex.Replace(this.Request.FilePath, @"(.*\/)|(\.aspx$)", string.Empty);
                 this.RegistScript(Request.AppRelativeCurrentExecutionFilePath.Replace("~/", "").Replace(pageName + ".aspx", "js.axd?path=" + pageName + ".js"), ref sb);
             }
         }
@@ -1469,6 +1469,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
             bpage.ShowMsgbox(ee.Message);
         }
 
+        Microsoft.Office.Interop.Word.Application appWord = null;
         try
         {
             //<reado>讀取</reado>
@@ -1494,7 +1495,6 @@ public abstract class ProjBasePage : System.Web.UI.Page
             fs.Close();
 
             //<conver>轉換成word</conver>
-            Microsoft.Office.Interop.Word.Application appWord;
             Microsoft.Office.Interop.Word.Document doc;
 
             appWord = new Microsoft.Office.Interop.Word.Application();
@@ -1552,6 +1552,12 @@ public abstract class ProjBasePage : System.Web.UI.Page
         }
         catch (Exception ee)
         {
+            // Word is closed if it was left running by a failed open or save.
+            if (appWord != null)
+            {
+                object missing = System.Reflection.Missing.Value;
+                appWord.Quit(ref missing, ref missing, ref missing);
+            }
             // Both temporary files are deleted whether the export succeeds or fails.
             if (System.IO.File.Exists(sPath2))
             {
@@ -1580,10 +1586,10 @@ public abstract class ProjBasePage : System.Web.UI.Page
             bpage.ShowMsgbox(ee.Message);
         }
 
+        //<作法2>實體化
+        CrystalDecisions.CrystalReports.Engine.ReportDocument r1 = new CrystalDecisions.CrystalReports.Engine.ReportDocument();
         try
         {
-            //<作法2>實體化
-            CrystalDecisions.CrystalReports.Engine.ReportDocument r1 = new CrystalDecisions.CrystalReports.Engine.ReportDocument();
             // The .rpt file uses the same rpt folder rule as the Word export. If the path could
             // not be built, Load receives an empty string, and the error is handled by the catch
             // below.
@@ -1661,6 +1667,12 @@ public abstract class ProjBasePage : System.Web.UI.Page
                     page.Response.End();
                     break;
             }
+        }
+        finally
+        {
+            // The report is released on every path, so its engine job does not stay open.
+            r1.Close();
+            r1.Dispose();
         }
     }
     //

@@ -817,11 +817,10 @@ public class ProjSettings
 
         sbResult.Append("{");
         sbResult.Append("\"type\": \"" + kind.ToString() + "\",");
-        sbResult.Append("\"key\": \"" + key + "\",");
-        // Backslashes are escaped before quotes, so the backslash that quote-escaping adds is not
-        // doubled again. Replacing "'" with "'" changes nothing. kind and key are not escaped at
-        // all.
-        sbResult.Append("\"msg\": \"" + msg.Replace("\\", "\\\\").Replace("'", "'").Replace("\"", "\\\"") + "\"");
+        sbResult.Append("\"key\": \"" + HttpUtility.JavaScriptStringEncode(key) + "\",");
+        // The key and message are JSON-escaped: quotes, backslashes and control characters alike.
+        // kind is an enum name and needs none.
+        sbResult.Append("\"msg\": \"" + HttpUtility.JavaScriptStringEncode(msg) + "\"");
         sbResult.Append("}");
 
         return sbResult.ToString();

@@ -293,12 +293,11 @@ public class UserInfo
             else
             {
                 // Computed columns come back read-only and sized for the empty literal. These
-                // lines widen and unlock them so the joined lists can be written. A role or group
-                // list longer than 20 characters, or a team list longer than 50, throws when
-                // assigned.
-                drUserBase.Table.Columns["ROLE"].MaxLength = 20;
-                drUserBase.Table.Columns["GROUP"].MaxLength = 20;
-                drUserBase.Table.Columns["TEAM"].MaxLength = 50;
+                // lines lift the length limit and unlock them so joined lists of any length can
+                // be written.
+                drUserBase.Table.Columns["ROLE"].MaxLength = -1;
+                drUserBase.Table.Columns["GROUP"].MaxLength = -1;
+                drUserBase.Table.Columns["TEAM"].MaxLength = -1;
                 drUserBase.Table.Columns["ROLE"].ReadOnly = false;
                 drUserBase.Table.Columns["GROUP"].ReadOnly = false;
                 drUserBase.Table.Columns["TEAM"].ReadOnly = false;
@@ -607,7 +606,7 @@ public class UserInfo
                 dbParams.Add(new DBParam("@UB_UPDDATE", DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))));
                 dbParams.Add(new DBParam("@UR_UPDUSER", UserInfo.GetCurrent().login_UserId));
                 dbParams.Add(new DBParam("@UB_USERID", newID));
-                if (db.ExecuteSQL(sSql, dbParams.ToArray()))
+                if (!db.ExecuteSQL(sSql, dbParams.ToArray()))
                 {
                     if (db.Exception != null)
                     {
@@ -855,9 +854,10 @@ public class UserInfo
         catch (Exception ex)
         {
             ProjSettings.WriteErrorLog(ex);
-            // Errors are logged and rolled back, not rethrown, so callers cannot tell success from
+            // Errors are logged, rolled back and rethrown, so callers can tell success from
             // failure.
             db.RollbackTrans();
+            throw;
         }
     }
 
@@ -990,6 +990,7 @@ public class UserInfo
         {
             ProjSettings.WriteErrorLog(ex);
             db.RollbackTrans();
+            throw;
         }
     }
 
@@ -1058,7 +1059,7 @@ public class UserInfo
 
         //把time out的人清掉
         Sql = "";
-        Sql += " select  ";
+        Sql += " select distinct ";
         Sql += " LOG_USERID";
         Sql += " from SYS_LOG";
         Sql += " where LOG_END is null";

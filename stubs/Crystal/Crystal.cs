@@ -1,6 +1,7 @@
 // Stand-in for Crystal Reports (CrystalDecisions), a report renderer that cannot run here. Only the
 // members ProjBasePage.ExportCrystalReport calls. Load needs the .rpt file to exist; ExportToStream
-// writes a one-page PDF listing the report's name, its parameters and its data rows.
+// writes a one-page PDF listing the report's name, its parameters and its data rows; Close and
+// Dispose drop the loaded report.
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -17,7 +18,7 @@ namespace CrystalDecisions.Shared
 
 namespace CrystalDecisions.CrystalReports.Engine
 {
-    public class ReportDocument
+    public class ReportDocument : IDisposable
     {
         private string m_Path;
         private DataTable m_Data;
@@ -28,6 +29,18 @@ namespace CrystalDecisions.CrystalReports.Engine
             if (!File.Exists(filename))
                 throw new FileNotFoundException("Load report failed: " + filename);
             this.m_Path = filename;
+        }
+
+        public void Close()
+        {
+            this.m_Path = null;
+            this.m_Data = null;
+            this.m_Params.Clear();
+        }
+
+        public void Dispose()
+        {
+            this.Close();
         }
 
         public void SetDataSource(DataTable dataTable)

@@ -16,7 +16,7 @@ public class BasicTests
         this.m_Browser = new Browser(site.Host);
         SiteFixture.Sql(@"
             delete from Doctor; delete from BSC_SURGERY; delete from SYS_COMPARISON; delete from BSC_SGYCP; delete from Seek_Medical_Advice_Record;
-            delete from Patient; delete from BSC_VERIFY; delete from BSC_WORD; delete from SYS_GRP where GRP_ID in ('A', 'B');
+            delete from Patient; delete from BSC_VERIFY; delete from BSC_WORD; delete from SYS_GRP where GRP_ID in ('A', 'B', 'C');
             delete from SGY_Preoperative; delete from SGY_Operative; delete from SGY_ICU_VISTS; delete from SGY_Mortality; delete from SGY_Postoperative;
             insert into Doctor (Hospital_ID, Doctor_ID, Doctor_Name) values ('H1', 'D02', 'Lin'), ('H1', 'D01', 'Chen'), ('H2', 'D03', 'Wu');
             insert into BSC_SURGERY values ('H1', 'S1', 'Valve'), ('H1', 'S2', 'Bypass'), ('H2', 'S3', 'Other');
@@ -27,14 +27,14 @@ public class BasicTests
             insert into BSC_SGYCP values ('S1', 'C1'), ('S1', 'C2'), ('S1', 'C3'), ('S1', 'C4'), ('S1', 'C5'), ('S2', 'C6');
             insert into BSC_WORD values ('YN', 'Y', 'Yes', 1, 'Y'), ('YN', 'N', 'No', 2, 'Y');
             insert into Seek_Medical_Advice_Record values ('H1', 'T100', '1', 'S1', 'P1', 'D01', '2026-01-02', '2026-01-09'),
-                ('H1', 'T100', '2', 'S1', 'P1', 'D01', '2026-02-02', null), ('H2', 'T200', '1', 'S3', 'P9', 'D03', null, null);
+                ('H1', 'T100', '2', 'S1', 'P1', 'D01', '2026-02-02', null), ('H2', 'T200', '1', 'S3', 'P9', 'D03', null, null), ('H2', 'T100', '2', 'S3', 'P9', 'D03', null, null);
             insert into Patient (HOSPITAL_ID, PATIENT_ID, PATIENT_NAME, BIRTH_DATE, GENDER) values ('H1', 'P1', 'Ming', '1960-05-06', 'M');
             insert into SGY_Preoperative values ('T100', 170, 'N');
             insert into SGY_Operative values ('T100', '1', 'Open'), ('T100', '2', 'Lap');
             insert into SGY_ICU_VISTS values ('T100', '1', 3), ('T100', '2', 1);
             insert into SGY_Mortality values ('T100', 'N');
             insert into BSC_VERIFY values ('H1', 'T100', '1', 'SGY_Postoperative', 'Y'), ('H1', 'T100', '1', 'SGY_Operative', 'N'), ('H1', 'T100', '1', 'SGY_Mortality', 'Y');
-            insert into SYS_GRP (GRP_SYSTYPE, GRP_ID, GRP_TYPE, GRP_BC, GRP_SC) values ('', 'A', 'group', 'Basic', 'Surgery'), ('', 'B', 'role', 'x', 'y');");
+            insert into SYS_GRP (GRP_SYSTYPE, GRP_ID, GRP_TYPE, GRP_BC, GRP_SC) values ('', 'A', 'group', 'Basic', ''), ('', 'C', 'group', '', 'Surgery'), ('', 'B', 'role', 'x', 'y');");
     }
 
     private static string Rows(DataTable dt, params string[] columns)
@@ -130,8 +130,8 @@ public class BasicTests
     public void Verified_tables_and_competence()
     {
         Assert.Equal("Postoperative,Mortality||Basic,Surgery|basic|surgery|basic,surgery|,|", this.m_Browser.Run(p => string.Join("|",
-            new Basic().GetVerifyTables("H1", "T100", "1"), new Basic().GetVerifyTables("H1", "T100", "2"), new Basic().GetCompetence("'A', 'B'"),
-            new Basic().GetCompetence("basic", "'A'"), new Basic().GetCompetence("SGY", "A"), new Basic().GetCompetence("all", "A"),
+            new Basic().GetVerifyTables("H1", "T100", "1"), new Basic().GetVerifyTables("H1", "T100", "2"), new Basic().GetCompetence("'C', 'A', 'B'"),
+            new Basic().GetCompetence("basic", "'C','A'"), new Basic().GetCompetence("SGY", "A,C"), new Basic().GetCompetence("all", "A,C"),
             new Basic().GetCompetence("Z"), new Basic().GetCompetence("sgy", "Z"))));
     }
 

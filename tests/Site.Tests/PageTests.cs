@@ -35,6 +35,7 @@ public class PageTests
         string release = new Browser(this.m_Site.Release()).Get("Test/Probe/Probe.aspx").Text;
         Assert.Contains("Test/Probe/js.axd?path=Probe.js' id='JS_Probe'", release);
         Assert.Contains("Blue-Effie/jquery-ui-official.custom.css'", release);
+        Assert.Contains("Test/Probe/js.axd?path=Probe-Edit.js'", new Browser(this.m_Site.Release()).Get("Test/Probe/Probe-Edit.aspx").Text);
         Assert.Contains("probeLoaded", new Browser(this.m_Site.Release()).Get("Test/Probe/js.axd?path=Probe.js").Text);
     }
 

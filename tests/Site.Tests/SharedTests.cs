@@ -9,9 +9,9 @@ using Xunit;
 public class SharedTests
 {
     [Fact]
-    public void GenMsgObj_escapes_the_message_only()
+    public void GenMsgObj_escapes_the_key_and_message()
     {
-        Assert.Equal("{\"type\": \"error\",\"key\": \"k1\",\"msg\": \"a\\\\b \\\"c\\\" 'd'\"}", ProjSettings.GenMsgObj(ProjSettings.MsgKinds.error, "k1", "a\\b \"c\" 'd'"));
+        Assert.Equal("{\"type\": \"error\",\"key\": \"k1\",\"msg\": \"a\\\\b \\\"c\\\" \\u0027d\\u0027\"}", ProjSettings.GenMsgObj(ProjSettings.MsgKinds.error, "k1", "a\\b \"c\" 'd'"));
         Assert.Equal("{\"type\": \"alert\",\"key\": \"\",\"msg\": \"x\"}", ProjSettings.GenMsgObj(ProjSettings.MsgKinds.alert, "x"));
     }
 

@@ -60,10 +60,10 @@ public class SiteTests
     public void Grants_to_the_user_id_or_to_a_second_group_open_the_page()
     {
         SiteFixture.Sql(@"delete from SYS_USERBASE where UB_USERID in ('nurse', 'clerk'); delete from SYS_GRPUSER where GU_USERID='clerk';
-            delete from SYS_GRP where GRP_ID in ('G02', 'G03'); delete from SYS_PGMGRP where PG_GRPID in ('nurse', 'G02');
+            delete from SYS_GRP where GRP_ID in ('G02', 'G03_SURGICAL_WARD'); delete from SYS_PGMGRP where PG_GRPID in ('nurse', 'G02');
             insert into SYS_USERBASE (UB_USERID, UB_PWD, UB_NAME, UB_STARTDATE, UB_ENDDATE) values ('nurse', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Nurse', '1000101', '1991231'), ('clerk', 'oqQ5kAegtMzdGfXkcc01Yg==', 'Clerk', '1000101', '1991231');
-            insert into SYS_GRP (GRP_SYSTYPE, GRP_ID, GRP_TYPE) values ('', 'G03', 'group'), ('', 'G02', 'group');
-            insert into SYS_GRPUSER values ('', 'G03', 'clerk'), ('', 'G02', 'clerk');
+            insert into SYS_GRP (GRP_SYSTYPE, GRP_ID, GRP_TYPE) values ('', 'G03_SURGICAL_WARD', 'group'), ('', 'G02', 'group');
+            insert into SYS_GRPUSER values ('', 'G03_SURGICAL_WARD', 'clerk'), ('', 'G02', 'clerk');
             insert into SYS_PGMGRP values ('', 'HOME', 'nurse', getdate(), 'admin'), ('', 'HOME', 'G02', getdate(), 'admin');");
         foreach (string user in new[] { "nurse", "clerk" })
         {
