@@ -295,7 +295,6 @@ public class Basic
     public string GetSurgerySql(string strHospitalID, string strTransID, string strOperativeNo)
     {
         string strReturn = "";
-        DB dbSetting = DB.CreateDB(ProjSettings.GetSqlClientConnSettings(ProjSettings.DsnKinds.ProjSystem));
         DataTable dt = new DataTable();
         try
         {

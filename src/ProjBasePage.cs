@@ -84,8 +84,6 @@ public abstract class ProjBasePage : System.Web.UI.Page
     //
     protected override void OnPreInit(EventArgs e)
     {
-        // Reading IsCallback here has no effect on the rest of PreInit.
-        bool ll = this.IsCallback;
         base.OnPreInit(e);
     }
     protected override void OnInit(EventArgs e)
@@ -383,7 +381,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 }
             }
         }
-        return System.Threading.Thread.CurrentThread.CurrentUICulture.Name.ToString();
+        return System.Threading.Thread.CurrentThread.CurrentUICulture.Name;
     }
     private void SetLocalizedJSON(string type, ref StringBuilder sb)
     {
@@ -1482,7 +1480,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 {
                     // Each key is replaced as plain text in dictionary order. A value that
                     // contains a later key will be replaced again.
-                    text = text.Replace(kvp.Key.ToString(), kvp.Value.ToString());
+                    text = text.Replace(kvp.Key, kvp.Value.ToString());
                 }
             }
             Sr.Close();
@@ -1602,7 +1600,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
             {
                 foreach (KeyValuePair<string, string> kvp in lstParam)
                 {
-                    r1.SetParameterValue(kvp.Key.ToString(), kvp.Value.ToString());
+                    r1.SetParameterValue(kvp.Key, kvp.Value.ToString());
                 }
             }
 
@@ -1736,7 +1734,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         {
             #region 作法
             byte[] brarPDF = GetHtmlPdfContent(sText, docOrien, fMargin, page);
-            int iLen = Convert.ToInt32(brarPDF.Length);
+            int iLen = brarPDF.Length;
 
             page.Response.Clear();
             page.Response.ClearHeaders();
@@ -1804,7 +1802,6 @@ public abstract class ProjBasePage : System.Web.UI.Page
 
             byte[] brarPDF = stream.ToArray();
             stream.Read(brarPDF, 0, Convert.ToInt32(stream.Length));
-            int iLen = Convert.ToInt32(stream.Length);
             stream.Close();
             stream.Dispose();
             return brarPDF;

@@ -50,8 +50,6 @@ public class ProjSettings
                 {
                     foreach (System.Data.DataRow drDsn in tblDsns.Rows)
                     {
-                        string sDsnname = drDsn["CONN_DSNNAME"].ToString().Trim();
-
                         connstr = drDsn["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(connstr))
@@ -118,8 +116,6 @@ public class ProjSettings
                 {
                     foreach (System.Data.DataRow drDsn in tblDsns.Rows)
                     {
-                        string sDsnname = drDsn["CONN_DSNNAME"].ToString().Trim();
-
                         connstr = drDsn["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(connstr))
@@ -181,8 +177,6 @@ public class ProjSettings
                 {
                     foreach (System.Data.DataRow drDsn in tblDsns.Rows)
                     {
-                        string sDsnname = drDsn["CONN_DSNNAME"].ToString().Trim();
-
                         connstr = drDsn["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(connstr))
@@ -208,33 +202,33 @@ public class ProjSettings
                     {
                         // Key names are compared after trimming but with case kept, so "server="
                         // or "UID=" matches no case and is left out.
-                        switch (s.Split('=')[0].ToString().Trim())
+                        switch (s.Split('=')[0].Trim())
                         {
                             case "Server":
                                 // A separator goes only before the second and later pairs, so the
                                 // result never starts with ";".
                                 if (sSet == "")
-                                    sSet += "Data Source=" + s.Split('=')[1].ToString();
+                                    sSet += "Data Source=" + s.Split('=')[1];
                                 else
-                                    sSet += ";Data Source=" + s.Split('=')[1].ToString();
+                                    sSet += ";Data Source=" + s.Split('=')[1];
                                 break;
                             case "Database":
                                 if (sSet == "")
-                                    sSet += "Initial Catalog=" + s.Split('=')[1].ToString();
+                                    sSet += "Initial Catalog=" + s.Split('=')[1];
                                 else
-                                    sSet += ";Initial Catalog=" + s.Split('=')[1].ToString();
+                                    sSet += ";Initial Catalog=" + s.Split('=')[1];
                                 break;
                             case "Uid":
                                 if (sSet == "")
-                                    sSet += "User ID=" + s.Split('=')[1].ToString();
+                                    sSet += "User ID=" + s.Split('=')[1];
                                 else
-                                    sSet += ";User ID=" + s.Split('=')[1].ToString();
+                                    sSet += ";User ID=" + s.Split('=')[1];
                                 break;
                             case "Pwd":
                                 if (sSet == "")
-                                    sSet += "Password=" + s.Split('=')[1].ToString();
+                                    sSet += "Password=" + s.Split('=')[1];
                                 else
-                                    sSet += ";Password=" + s.Split('=')[1].ToString();
+                                    sSet += ";Password=" + s.Split('=')[1];
                                 break;
                         }
                     }
@@ -283,8 +277,6 @@ public class ProjSettings
                 {
                     foreach (System.Data.DataRow drDsn in tblDsns.Rows)
                     {
-                        string sDsnname = drDsn["CONN_DSNNAME"].ToString().Trim();
-
                         connstr = drDsn["CONN_DSN"].ToString().Trim();
 
                         if (string.IsNullOrEmpty(connstr))
@@ -302,31 +294,31 @@ public class ProjSettings
                     string sSet = "";
                     foreach (string s in db.ConnectionString.Split(';'))
                     {
-                        switch (s.Split('=')[0].ToString().Trim())
+                        switch (s.Split('=')[0].Trim())
                         {
                             case "Server":
                                 if (sSet == "")
-                                    sSet += "Data Source=" + s.Split('=')[1].ToString();
+                                    sSet += "Data Source=" + s.Split('=')[1];
                                 else
-                                    sSet += ";Data Source=" + s.Split('=')[1].ToString();
+                                    sSet += ";Data Source=" + s.Split('=')[1];
                                 break;
                             case "Database":
                                 if (sSet == "")
-                                    sSet += "Initial Catalog=" + s.Split('=')[1].ToString();
+                                    sSet += "Initial Catalog=" + s.Split('=')[1];
                                 else
-                                    sSet += ";Initial Catalog=" + s.Split('=')[1].ToString();
+                                    sSet += ";Initial Catalog=" + s.Split('=')[1];
                                 break;
                             case "Uid":
                                 if (sSet == "")
-                                    sSet += "User ID=" + s.Split('=')[1].ToString();
+                                    sSet += "User ID=" + s.Split('=')[1];
                                 else
-                                    sSet += ";User ID=" + s.Split('=')[1].ToString();
+                                    sSet += ";User ID=" + s.Split('=')[1];
                                 break;
                             case "Pwd":
                                 if (sSet == "")
-                                    sSet += "Password=" + s.Split('=')[1].ToString();
+                                    sSet += "Password=" + s.Split('=')[1];
                                 else
-                                    sSet += ";Password=" + s.Split('=')[1].ToString();
+                                    sSet += ";Password=" + s.Split('=')[1];
                                 break;
                         }
                     }
@@ -382,8 +374,6 @@ public class ProjSettings
                 {
                     foreach (System.Data.DataRow drDsn in tblDsns.Rows)
                     {
-                        string sDsnname = drDsn["CONN_DSNNAME"].ToString().Trim();
-
                         // Every "~" in CONN_DSN is replaced with sPath, which lets a stored string
                         // point at a file under the given mapped path.
                         connstr = drDsn["CONN_DSN"].ToString().Trim().Replace("~", sPath);
@@ -451,8 +441,6 @@ public class ProjSettings
                 {
                     foreach (System.Data.DataRow drDsn in tblDsns.Rows)
                     {
-                        string sDsnname = drDsn["CONN_DSNNAME"].ToString().Trim();
-
                         connstr = drDsn["CONN_DSN"].ToString().Trim().Replace("~", sPath);
                         connprovider = drDsn["CONN_PROVIDER"].ToString().Trim();
 
@@ -778,7 +766,7 @@ public class ProjSettings
 
                 for (int i = 0; i < 4; i++)
                 {
-                    sReturn += HttpContext.Current.Request.Url.AbsoluteUri.Split('/')[i].ToString() + "/";
+                    sReturn += HttpContext.Current.Request.Url.AbsoluteUri.Split('/')[i] + "/";
                 }
 
                 return sReturn + sUrl;
@@ -948,7 +936,7 @@ public class ProjSettings
                 {
                     // This uses the given page's request instead of HttpContext.Current, with the
                     // same four-part rule and the same out-of-range failure.
-                    sReturn += page.Request.Url.AbsoluteUri.Split('/')[i].ToString() + "/";
+                    sReturn += page.Request.Url.AbsoluteUri.Split('/')[i] + "/";
                 }
 
                 return sReturn + sUrl;

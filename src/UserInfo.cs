@@ -227,7 +227,7 @@ public class UserInfo
         drLogin["login_Team"] = drUserBase["TEAM"];
         // The constructor stores the new object in the session, so the return below gives back
         // this same instance.
-        UserInfo modUI = new UserInfo(drLogin);
+        new UserInfo(drLogin);
         return UserInfo.GetCurrent();
     }
 
@@ -711,7 +711,7 @@ public class UserInfo
             {
                 foreach (var item in lstParam)
                 {
-                    if (dbParam.Name == item.Key.ToString())
+                    if (dbParam.Name == item.Key)
                     {
                         dbParam.Value = item.Value.ToString();
                     }
@@ -836,7 +836,7 @@ public class UserInfo
                 {
                     dbParams = new DBParams();
                     dbParams.Add(new DBParam("@PG_SYSTYPE", sSysKind));
-                    dbParams.Add(new DBParam("@PG_PGMID", ProgramId.ToString()));
+                    dbParams.Add(new DBParam("@PG_PGMID", ProgramId));
                     dbParams.Add(new DBParam("@PG_GRPID", userId));
                     dbParams.Add(new DBParam("@PG_UPDDATE", DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))));
                     dbParams.Add(new DBParam("@PG_UPDUSER", UserInfo.GetCurrent().login_UserId));
@@ -971,7 +971,7 @@ public class UserInfo
                 {
                     dbParams = new DBParams();
                     dbParams.Add(new DBParam("@PG_SYSTYPE", sSysKind));
-                    dbParams.Add(new DBParam("@PG_PGMID", ProgramId.ToString()));
+                    dbParams.Add(new DBParam("@PG_PGMID", ProgramId));
                     dbParams.Add(new DBParam("@PG_GRPID", userId));
                     dbParams.Add(new DBParam("@PG_UPDDATE", DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"))));
                     dbParams.Add(new DBParam("@PG_UPDUSER", UserInfo.GetCurrent().login_UserId));
