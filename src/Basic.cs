@@ -59,7 +59,7 @@ public class Basic
     {
         DB db = DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.ProjSystem));
         DataTable dtTemp = new DataTable();
-        string strQueryDoctor = @" 
+        string strQuerySurgery = @" 
         select 
         SGY_SURGERYID as [value]
         , SGY_SURGERYNAME as [text]
@@ -69,7 +69,7 @@ public class Basic
         ";
         DBParams aParams = new DBParams();
         aParams.Add(new DBParam("@SGY_HOSPITALID", strHosptialID));
-        if (!db.Query(ref dtTemp, strQueryDoctor, aParams.ToArray()))
+        if (!db.Query(ref dtTemp, strQuerySurgery, aParams.ToArray()))
             return null;
         return dtTemp;
     }
@@ -269,9 +269,9 @@ public class Basic
         BuildControl buildControl = new BuildControl();
         // Only rows with a reference code get a source list; the others keep the empty string from
         // the query.
-        foreach (DataRow sGy in dt.Rows)
-            if (sGy["CP_COLUMNREFCODE"].ToString() != "")
-                sGy["CP_SOURCE"] = buildControl.ArrayObjectFilter("l10n_Word_BSC", "BSC", sGy["CP_COLUMNREFCODE"].ToString());
+        foreach (DataRow drColumn in dt.Rows)
+            if (drColumn["CP_COLUMNREFCODE"].ToString() != "")
+                drColumn["CP_SOURCE"] = buildControl.ArrayObjectFilter("l10n_Word_BSC", "BSC", drColumn["CP_COLUMNREFCODE"].ToString());
         // This yields one row per distinct group and table pair, in the order the pair first
         // appears.
         foreach (var g in from tableTemp in dt.AsEnumerable() group tableTemp by new { CP_SURGERYGROUP = tableTemp["CP_SURGERYGROUP"], CP_TABLENAME = tableTemp["CP_TABLENAME"] } into g select new { CP_SURGERYGROUP = g.Key.CP_SURGERYGROUP, CP_TABLENAME = g.Key.CP_TABLENAME})

@@ -311,32 +311,32 @@ public abstract class ProjBasePage : System.Web.UI.Page
     private void SetDocReadyScript(ref StringBuilder sb)
     {
         /*set project*/
-        StringBuilder NewLI0 = new StringBuilder(512);
-        NewLI0.Append("var project={};");
-        NewLI0.Append("project.debug=" + (ProjSettings.ClientDebugMode == true ? "true" : "false") + ";");
-        NewLI0.Append("project.timeout=" + ProjSettings.TimeOut + ";");
-        NewLI0.Append("project.currentTheme='" + this.GetThemeName() + "';");
+        StringBuilder sScript = new StringBuilder(512);
+        sScript.Append("var project={};");
+        sScript.Append("project.debug=" + (ProjSettings.ClientDebugMode == true ? "true" : "false") + ";");
+        sScript.Append("project.timeout=" + ProjSettings.TimeOut + ";");
+        sScript.Append("project.currentTheme='" + this.GetThemeName() + "';");
         // The backslash-n sequences are written into the output as the two characters \n. They
         // become real newlines only when the browser reads the quoted JS string.
-        NewLI0.Append("project.currentLang='" + this.GetLangName() + "';\\n");
+        sScript.Append("project.currentLang='" + this.GetLangName() + "';\\n");
 
         /*add default event*/
-        NewLI0.Append("function addLoadEvent(func) {\\n");
+        sScript.Append("function addLoadEvent(func) {\\n");
         // addLoadEvent chains handlers onto window.onload instead of replacing them. Handlers run
         // in the order they were added.
-        NewLI0.Append("    var oldfunc = window.onload;\\n");
-        NewLI0.Append("    if (typeof window.onload !== 'function') {\\n");
-        NewLI0.Append("        window.onload = func;\\n");
-        NewLI0.Append("    } else {\\n");
-        NewLI0.Append("        window.onload = function() {\\n");
-        NewLI0.Append("            oldfunc();\\n");
-        NewLI0.Append("            func();\\n");
-        NewLI0.Append("        }\\n");
-        NewLI0.Append("    }\\n");
-        NewLI0.Append("};\\n");
+        sScript.Append("    var oldfunc = window.onload;\\n");
+        sScript.Append("    if (typeof window.onload !== 'function') {\\n");
+        sScript.Append("        window.onload = func;\\n");
+        sScript.Append("    } else {\\n");
+        sScript.Append("        window.onload = function() {\\n");
+        sScript.Append("            oldfunc();\\n");
+        sScript.Append("            func();\\n");
+        sScript.Append("        }\\n");
+        sScript.Append("    }\\n");
+        sScript.Append("};\\n");
 
         /*output*/
-        string link = "<script id='SetDocReadyScript'>\\n" + NewLI0.ToString() + "<\\/script>";
+        string link = "<script id='SetDocReadyScript'>\\n" + sScript.ToString() + "<\\/script>";
         sb.AppendLine("RegistScript(\"SetDocReadyScript\",\"" + link + "\");");
     }
     private string GetThemeName()
@@ -615,7 +615,7 @@ public abstract class ProjBasePage : System.Web.UI.Page
         string sessionName = "AuthorityQueryString" + sOnlyID;
         if (BaseClass.Convert.NullToEmpty(HttpContext.Current.Session[sessionName]) == "")
         {
-            List<string> ll = new List<string>();
+            List<string> lst = new List<string>();
             DataTable dt = new DataTable();
             BaseClass.Data.DB ndb;
             BaseClass.Data.DBParams ndbp;
@@ -623,8 +623,8 @@ public abstract class ProjBasePage : System.Web.UI.Page
             if (sOnlyID == "")
             {
                 sOnlyID = UserInfo.GetCurrent().login_UserId;
-                ll.Add(sOnlyID);
-                ll.Add(UserInfo.GetCurrent().login_Group);
+                lst.Add(sOnlyID);
+                lst.Add(UserInfo.GetCurrent().login_Group);
 
                 ndb = BaseClass.Data.DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.ProjSystem));
                 nsql = "";
@@ -649,14 +649,14 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 {
                     foreach (DataRow ndr in dt.Rows)
                     {
-                        ll.Add(ndr["GU_GRPID"].ToString());
+                        lst.Add(ndr["GU_GRPID"].ToString());
                     }
                 }
             }
             else
             {
-                ll.Add(sOnlyID);
-                ll.Add(UserInfo.GetUserAttr(sOnlyID, "UB_GROUP"));
+                lst.Add(sOnlyID);
+                lst.Add(UserInfo.GetUserAttr(sOnlyID, "UB_GROUP"));
    
                 ndb = BaseClass.Data.DB.CreateDB(ProjSettings.GetOdbcConnSettings(ProjSettings.DsnKinds.ProjSystem));
                 nsql = "";
@@ -670,14 +670,14 @@ public abstract class ProjBasePage : System.Web.UI.Page
                 {
                     foreach (DataRow ndr in dt.Rows)
                     {
-                        ll.Add(ndr["GU_GRPID"].ToString());
+                        lst.Add(ndr["GU_GRPID"].ToString());
                     }
                 }
             }
             // The result is the user id, the user's own group, then each linked group, each one
             // single-quoted and joined by commas. Example: 'A123','G01','G05'. Duplicates are
             // kept, and an empty query still yields at least two entries.
-            sReturn = "'" + string.Join("','", ll.ToArray()) + "'";
+            sReturn = "'" + string.Join("','", lst.ToArray()) + "'";
             HttpContext.Current.Session[sessionName] = sReturn;
         }
         else
