@@ -62,6 +62,11 @@ public class SiteFixture
             return dt;
         }
     }
+    /// <summary>The first value of a query's first row, as text.</summary>
+    public static string Scalar(string sql)
+    {
+        return Sql(sql).Rows[0][0].ToString();
+    }
 }
 
 /// <summary>

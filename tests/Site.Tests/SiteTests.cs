@@ -27,7 +27,7 @@ public class SiteTests
         Assert.Contains("系統管理者", r.Text);
         Assert.Contains("Scripts/jquery-core.min.js", r.Text);
         Assert.Contains("project.l10n_common=", r.Text);
-        Assert.True(SiteFixture.Sql("select count(*) from SYS_LOG where LOG_USERID='admin' and LOG_VISITPAGENO='HOME' and LOG_END is null").Rows[0][0].ToString() != "0");
+        Assert.True(SiteFixture.Scalar("select count(*) from SYS_LOG where LOG_USERID='admin' and LOG_VISITPAGENO='HOME' and LOG_END is null") != "0");
     }
 
     [Fact]
@@ -81,13 +81,13 @@ public class SiteTests
         b.SignIn("admin", "admin123");
         b.Get("Setting/Home/Default.aspx");
         b.Get("Setting/Home/Default.aspx");
-        Assert.Equal("1", SiteFixture.Sql("select count(*) from SYS_LOG where LOG_END is null").Rows[0][0].ToString());
+        Assert.Equal("1", SiteFixture.Scalar("select count(*) from SYS_LOG where LOG_END is null"));
         new Browser(this.m_Site.Host).SignIn("guest", "guest123");
-        Assert.Equal("1", SiteFixture.Sql("select COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + DateTime.Now.ToString("yyyyMMdd") + "'").Rows[0][0].ToString());
+        Assert.Equal("1", SiteFixture.Scalar("select COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + DateTime.Now.ToString("yyyyMMdd") + "'"));
         Reply r = b.Get("Common/LogOut.aspx");
         Assert.Equal(302, r.Status);
         Assert.Contains("/App/index.aspx", r.Headers);
-        Assert.Equal("0", SiteFixture.Sql("select count(*) from SYS_LOG where LOG_USERID='admin'").Rows[0][0].ToString());
+        Assert.Equal("0", SiteFixture.Scalar("select count(*) from SYS_LOG where LOG_USERID='admin'"));
         Assert.Equal("1|2", string.Join("|", SiteFixture.Sql("select CU_VISIT, CU_PAGE from SYS_COUNTUSER where CU_USERID='admin'").Rows[0].ItemArray));
         Assert.Contains("accessDeny", b.Get("Setting/Home/Default.aspx").Text);
     }

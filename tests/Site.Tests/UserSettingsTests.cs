@@ -26,11 +26,6 @@ public class UserSettingsTests
             insert into SYS_PGMGRP values ('', 'P1', 'G01', getdate(), 'admin'), ('', 'P1', 'u01', getdate(), 'admin');");
     }
 
-    private static string Scalar(string sql)
-    {
-        return SiteFixture.Sql(sql).Rows[0][0].ToString();
-    }
-
     [Fact]
     public void Permissions_by_grant_group_and_authority_list()
     {
@@ -55,13 +50,13 @@ public class UserSettingsTests
         SiteFixture.Sql("delete from SYS_ERRORLOG");
         this.m_Browser.Run(p => { ProjSettings.WriteErrorLog(new Exception("local-fault")); return ""; });
         Assert.Contains("local-fault", File.ReadAllText(SiteFixture.ErrorLog));
-        Assert.Equal("0", Scalar("select count(*) from SYS_ERRORLOG"));
+        Assert.Equal("0", SiteFixture.Scalar("select count(*) from SYS_ERRORLOG"));
 
         this.m_Browser.RemoteAddress = "127.0.0.2";
         this.m_Browser.Run(p => { p.WriteErrorLog(new Exception("remote-fault")); return ""; });
         this.m_Browser.Run(p => { p.WriteErrorLog(new Exception("remote-again")); return ""; });
-        Assert.Equal("1", Scalar("select (select EL_SN from SYS_ERRORLOG where EL_EXCEPTION='remote-again') - (select EL_SN from SYS_ERRORLOG where EL_EXCEPTION='remote-fault')"));
-        Assert.Equal("127.0.0.2", Scalar("select EL_IP from SYS_ERRORLOG where EL_EXCEPTION='remote-fault'"));
+        Assert.Equal("1", SiteFixture.Scalar("select (select EL_SN from SYS_ERRORLOG where EL_EXCEPTION='remote-again') - (select EL_SN from SYS_ERRORLOG where EL_EXCEPTION='remote-fault')"));
+        Assert.Equal("127.0.0.2", SiteFixture.Scalar("select EL_IP from SYS_ERRORLOG where EL_EXCEPTION='remote-fault'"));
 
         this.m_Browser.RemoteAddress = "192.0.2.10";
         Reply r = this.m_Browser.Get("Test/Probe/Probe.aspx", p => { throw new Exception("page-fault"); });
@@ -162,7 +157,7 @@ public class UserSettingsTests
         Assert.Equal("1150101|1161231", string.Join("|", SiteFixture.Sql("select UB_STARTDATE, UB_ENDDATE from SYS_USERBASE where UB_USERID='C678905'").Rows[0].ItemArray));
 
         this.m_Browser.Run(p => { UserInfo.CloseID("B678901"); return ""; });
-        Assert.Equal(BaseClass.Date.GetAddDays(BaseClass.Date.GetCurrentRocDate(), -1), Scalar("select UB_ENDDATE from SYS_USERBASE where UB_USERID='B678901'"));
+        Assert.Equal(BaseClass.Date.GetAddDays(BaseClass.Date.GetCurrentRocDate(), -1), SiteFixture.Scalar("select UB_ENDDATE from SYS_USERBASE where UB_USERID='B678901'"));
     }
 
     private static string EncodedRocId(string rocId)
@@ -193,14 +188,14 @@ public class UserSettingsTests
             insert into SYS_LOG values ('', 'idle', dateadd(minute, -50, getdate()), dateadd(minute, -45, getdate()), 'P1'), ('', 'idle', dateadd(minute, -45, getdate()), null, 'P2'),
                 ('', 'busy', dateadd(minute, -5, getdate()), dateadd(minute, -3, getdate()), 'P1'), ('', 'busy', dateadd(minute, -3, getdate()), null, 'P1');");
         this.m_Browser.Run(p => { UserInfo.WriteLog(); return ""; });
-        Assert.Equal("0", Scalar("select count(*) from SYS_LOG where LOG_USERID='idle'"));
+        Assert.Equal("0", SiteFixture.Scalar("select count(*) from SYS_LOG where LOG_USERID='idle'"));
         Assert.Equal("1|2|25", string.Join("|", SiteFixture.Sql("select CU_VISIT, CU_PAGE, CU_VISITTIME from SYS_COUNTUSER where CU_USERID='idle'").Rows[0].ItemArray));
         Assert.Equal("1|1|41|1", string.Join("|", SiteFixture.Sql("select COUNT_MAXONLINE, COUNT_TODAYTOTAL, COUNT_TOTAL, COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + today + "'").Rows[0].ItemArray));
         this.m_Browser.Run(p => { UserInfo.WriteLog(); return ""; });
         Assert.Equal("2|42", string.Join("|", SiteFixture.Sql("select COUNT_TODAYTOTAL, COUNT_TOTAL from SYS_COUNT where COUNT_DATE='" + today + "'").Rows[0].ItemArray));
 
         this.m_Browser.Run(p => { UserInfo.DoStatistics("busy", "logout"); return ""; });
-        Assert.Equal("0", Scalar("select count(*) from SYS_LOG"));
+        Assert.Equal("0", SiteFixture.Scalar("select count(*) from SYS_LOG"));
         Assert.Equal("1|2", string.Join("|", SiteFixture.Sql("select CU_VISIT, CU_PAGE from SYS_COUNTUSER where CU_USERID='busy'").Rows[0].ItemArray));
         Assert.Equal("P1:3,P2:1", string.Join(",", Array.ConvertAll(SiteFixture.Sql("select CP_PAGENO, CP_VISIT from SYS_COUNTPAGE order by CP_PAGENO").Select(), r => r[0] + ":" + r[1])));
         Assert.Equal("1|0", string.Join("|", SiteFixture.Sql("select COUNT_MAXONLINE, COUNT_ONLINE from SYS_COUNT where COUNT_DATE='" + today + "'").Rows[0].ItemArray));
